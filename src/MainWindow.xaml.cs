@@ -413,11 +413,12 @@ namespace EXIFSpy
                 if (bFrame.Thumbnail == null)
                 {
                     BitmapImage bi = new BitmapImage();
-                    // 100 matches the Height of the Image in the thumbnail template, so the
-                    // fallback decodes at display size instead of full resolution.
-                    bi.DecodePixelHeight = 100;
 
                     bi.BeginInit();
+                    // 100 matches the Height of the Image in the thumbnail template, so the
+                    // fallback decodes at display size instead of full resolution. Set inside
+                    // BeginInit, as BitmapImage ignores changes outside it.
+                    bi.DecodePixelHeight = 100;
                     bi.UriSource = new Uri(MediaUrl);
                     bi.CacheOption = BitmapCacheOption.None;
                     bi.CreateOptions = BitmapCreateOptions.DelayCreation;
