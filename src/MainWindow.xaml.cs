@@ -287,16 +287,18 @@ namespace EXIFSpy
             // Cleared before the run, so the list holds only the current image's tags.
             exifList.Clear();
 
-            Process exif = Process.Start(start);
+            using (Process exif = Process.Start(start))
             using (StreamReader reader = exif.StandardOutput)
             {
+                // Standard error is drained in the background, so a full error pipe can't stall the tool.
+                exif.BeginErrorReadLine();
                 while (!reader.EndOfStream)
                 {
                     string[] item = reader.ReadLine().Split('\t');
-                    // Each output line must hold four tab-separated columns: group, tag ID, tag
-                    // name, value. Lines whose group is "ExifTool" and tags whose value mentions
+                    // A tag line holds four tab-separated columns: group, tag ID, tag name, value.
+                    // Shorter lines, lines whose group is "ExifTool" and tags whose value mentions
                     // binary data are left out of the list.
-                    if (item[0] != "ExifTool" && !item[3].Contains("Binary data"))
+                    if (item.Length >= 4 && item[0] != "ExifTool" && !item[3].Contains("Binary data"))
                     {
                         EXIFItem exifItem = new EXIFItem();
                         exifItem.Group = item[0];
